@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+
+namespace Velneto.RetailPlatform.RpCommonCode
+{
+    /// <summary>
+    /// A utility class used for wrapping an MDB table schema (i.e., a dictionary of field names and their corresponding .NET types) allowing the override
+    /// of Equals so that instances of this class may be stored in hashtables.
+    /// </summary>
+    public class MDBTableSchema : Dictionary<string, Type>
+    {
+        #region Public Methods
+
+        /// <summary>
+        /// Overrides the default implementation of Equals..
+        /// </summary>
+        /// <param name="obj">See @c Object.Equals().</param>
+        /// <returns>Returns @c true if this and obj are equal, @c false otherwise.</returns>
+        public override bool Equals( object obj )
+        {
+            MDBTableSchema other = obj as MDBTableSchema;
+            
+            if ( other == null ) 
+            {
+                return false;
+            }
+            
+            foreach ( string key in this.Keys )
+            {
+                if ( !other.ContainsKey( key ) )
+                {
+                    return false;
+                }
+
+                if ( this[key] != null || other[key] != null )
+                {
+                    if ( !this[ key ].Equals( other[ key ] ) )
+                    {
+                        return false;
+                    }
+                }
+            }
+            
+            return true;
+        }
+
+        /// <summary>
+        /// Overrides the default implementation of GetHashCode.
+        /// </summary>
+        /// <returns>Returns a hash of this object, suitable for storage in hashtables.</returns>
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+        #endregion Public Methods
+    }
+}
