@@ -78,7 +78,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
             string itemPath = null;
             try
             {
-                itemPath = epxConfig.GetValue(itemID);
+                itemPath = (string)epxConfig.GetValue(itemID);
             }
             catch (Exception e)
             {
@@ -90,7 +90,8 @@ namespace Velneto.RetailPlatform.RpCommonCode
             }
             finally
             {
-                if (epxConfig != null)
+                // Only a COM object is released; ReleaseComObject throws for any other object.
+                if (epxConfig != null && Marshal.IsComObject(epxConfig))
                 {
                     // Same as obsoleted ManagedCartClass::Dispose.
                     while (Marshal.ReleaseComObject(epxConfig) > 0) ;
