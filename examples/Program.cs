@@ -15,32 +15,44 @@ namespace Velneto.RetailPlatform.Examples
                 Console.WriteLine("usage: examples/run {0} [--option value ...]", string.Join("|", Commands.Keys));
                 return 2;
             }
-            return Commands[args[0]](new Options(args));
+            Options options = new Options(args);
+            return Commands[args[0]](options);
         }
 
         private static readonly Dictionary<string, Func<Options, int>> Commands = new Dictionary<string, Func<Options, int>>
         {
             { "common", CommonExample.Run },
+            { "bluetooth", options => BluetoothExample.Run(options, options.Rest.ToArray()) },
         };
     }
 
     /// <summary>
-    /// The command line's "--name value" pairs; a name given more than once keeps every value.
+    /// The command line's "--name value" pairs and the other arguments.
     /// </summary>
     public class Options
     {
         private readonly Dictionary<string, List<string>> _values = new Dictionary<string, List<string>>();
 
+        /// <summary>
+        /// The arguments that are no option's value.
+        /// </summary>
+        public List<string> Rest { get; } = new List<string>();
+
         public Options(string[] args)
         {
-            for (int i = 1; i + 1 < args.Length; i += 2)
+            for (int i = 1; i < args.Length; i++)
             {
-                string name = args[i].TrimStart('-');
+                if (!args[i].StartsWith("--") || i + 1 == args.Length)
+                {
+                    Rest.Add(args[i]);
+                    continue;
+                }
+                string name = args[i].Substring(2);
                 if (!_values.ContainsKey(name))
                 {
                     _values[name] = new List<string>();
                 }
-                _values[name].Add(args[i + 1]);
+                _values[name].Add(args[++i]);
             }
         }
 
@@ -49,9 +61,5 @@ namespace Velneto.RetailPlatform.Examples
             return _values.ContainsKey(name) ? _values[name][0] : defaultValue;
         }
 
-        public List<string> All(string name)
-        {
-            return _values.ContainsKey(name) ? _values[name] : new List<string>();
-        }
     }
 }

@@ -16,6 +16,26 @@ namespace Velneto.RetailPlatform.Logging
     }
 
     /// <summary>
+    /// The severity of a logged event.
+    /// </summary>
+    public enum EventSeverity
+    {
+        Verbose,
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+
+    /// <summary>
+    /// What a logged event is about.
+    /// </summary>
+    public enum EventCategory
+    {
+        DeviceStatus
+    }
+
+    /// <summary>
     /// A named logger.
     /// </summary>
     public class LoggingHelper : ILoggingHelper
@@ -45,6 +65,14 @@ namespace Velneto.RetailPlatform.Logging
         public void LogDebug(string format, params object[] args)
         {
             Write("DEBUG", format, args);
+        }
+
+        /// <summary>
+        /// Logs a device event at its severity.
+        /// </summary>
+        public void LogEvent(EventSeverity severity, EventCategory category, string format, params object[] args)
+        {
+            Write(severity.ToString().ToUpperInvariant() + " " + category, format, args);
         }
 
         /// <summary>

@@ -25,6 +25,15 @@ namespace Velneto.RetailPlatform.Tests
             Set(@"SOFTWARE\Velneto\RetailPlatform\MimeTypes", ".jpg", "image/jpeg");
             Set(@"SOFTWARE\Velneto\RetailPlatform\MimeTypes\mimetype_to_extension", "image/jpeg", ".jpg");
             Set(@"SOFTWARE\Velneto\RetailPlatform\TimeSyncSettings\Machines", "Master", "localhost");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice", "DeviceName", "Bluetooth");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice", "PrivateConfigurationKey", @"Devices\BluetoothCaptureDevice\Private");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice", "ValueConfigurationKey", @"DeviceManagerValues\Bluetooth");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice", "FileFilters", "*.jpg;*.png");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice", "DeviceInfo", "Bluetooth photo capture");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice\Private", "Drive", Path.Combine(Root, "bt", "B"));
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice\Private", "FileFolderNames", "DCIM");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\Devices\BluetoothCaptureDevice\Private", "MediaTypeKey", "Bluetooth");
+            Set(@"SOFTWARE\Velneto\RetailPlatform\DeviceManagerValues\Bluetooth", "BluetoothBroadcastName", "Photo Kiosk");
             // The USB root is left out, so FulfillmentTemp takes its default for it.
             Set(@"SOFTWARE\Velneto\ExpressCart\PRODUCTS\DVD", "ExportDirectoryRoot", Path.Combine(Root, "dvd") + "/");
         }
