@@ -23,6 +23,7 @@ namespace Velneto.RetailPlatform.Examples
         {
             { "common", CommonExample.Run },
             { "bluetooth", options => BluetoothExample.Run(options, options.Rest.ToArray()) },
+            { "dvdprep", DvdPrepExample.Run },
         };
     }
 
