@@ -11,7 +11,7 @@ namespace Velneto.RetailPlatform.Tests
     /// <summary>
     /// The jobs of RpCommonCode that call Windows, run against the stand-ins in stubs/.
     /// </summary>
-    [Collection("Windows stand-ins")]
+    [Collection("Captures the log")]
     public class WindowsStandInTests
     {
         private readonly string _record = Path.Combine(TestSettings.Root, "kernel32-" + Guid.NewGuid().ToString("N") + ".log");
