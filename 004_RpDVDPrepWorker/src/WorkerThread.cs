@@ -373,15 +373,9 @@ namespace RpDVDPrepWorker
 			}
 
 			List<string> exported = new List<string>();
-			foreach (object entry in prod.filesToCopyList)
+			foreach (WorkRequest.ProductDetails.FileToCopy file in CopiedFiles(prod))
 			{
-				foreach (WorkRequest.ProductDetails.FileToCopy file in entry as ArrayList ?? new ArrayList { entry })
-				{
-					if (file != null && file.DestinationPath != null)
-					{
-						exported.Add(NameOf(file.DestinationPath).ToUpperInvariant());
-					}
-				}
+				exported.Add(NameOf(file.DestinationPath).ToUpperInvariant());
 			}
 
 			string legalStem = LegalName(config, Stem(NameOf(((WorkRequest.ProductDetails.FileToCopy)group[0]).OriginalFilename)));
@@ -446,15 +440,9 @@ namespace RpDVDPrepWorker
 			string folder = prod.exportDirectory + req.requestConfig.JobDetailsSubFolder;
 			Directory.CreateDirectory(folder);
 			List<string> mapping = new List<string>();
-			foreach (object entry in prod.filesToCopyList ?? new ArrayList())
+			foreach (WorkRequest.ProductDetails.FileToCopy file in CopiedFiles(prod))
 			{
-				foreach (WorkRequest.ProductDetails.FileToCopy file in entry as ArrayList ?? new ArrayList { entry })
-				{
-					if (file != null && file.DestinationPath != null)
-					{
-						mapping.Add(NameOf(file.DestinationPath) + "\t" + file.OriginalFilename);
-					}
-				}
+				mapping.Add(NameOf(file.DestinationPath) + "\t" + file.OriginalFilename);
 			}
 			File.WriteAllLines(folder + "\\" + req.requestConfig.MappingFileName, mapping.ToArray(), Encoding.UTF8);
 
@@ -487,17 +475,33 @@ namespace RpDVDPrepWorker
 		/// </summary>
 		private string ExportedPath(WorkRequest.ProductDetails prod, string path)
 		{
+			foreach (WorkRequest.ProductDetails.FileToCopy file in CopiedFiles(prod))
+			{
+				if (string.Compare(file.Pathname, path, true) == 0)
+				{
+					return file.DestinationPath;
+				}
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// The product's files that have been copied, in the order of the copy list.
+		/// </summary>
+		private static List<WorkRequest.ProductDetails.FileToCopy> CopiedFiles(WorkRequest.ProductDetails prod)
+		{
+			List<WorkRequest.ProductDetails.FileToCopy> copied = new List<WorkRequest.ProductDetails.FileToCopy>();
 			foreach (object entry in prod.filesToCopyList ?? new ArrayList())
 			{
 				foreach (WorkRequest.ProductDetails.FileToCopy file in entry as ArrayList ?? new ArrayList { entry })
 				{
-					if (file != null && file.DestinationPath != null && string.Compare(file.Pathname, path, true) == 0)
+					if (file != null && file.DestinationPath != null)
 					{
-						return file.DestinationPath;
+						copied.Add(file);
 					}
 				}
 			}
-			return path;
+			return copied;
 		}
 
 		/// <summary>
