@@ -39,7 +39,6 @@ namespace RpDVDPrepWorker
 		}
 
 		private LoggingHelper mLog;
-		private IEpxConfig mConfig;
 		private IWorkerCB mWorkerCB;
 		private QueueThread mThread;
 		private Alarmist mAlarmist;
@@ -61,7 +60,6 @@ namespace RpDVDPrepWorker
 		public WorkerThread(string workQueueName, IEpxConfig config, LoggingHelper log)
 		{
 			mLog = log;
-			mConfig = config;
 			mThread = new QueueThread(workQueueName);
 			mAlarmist = new Alarmist(this, log);
 		}
@@ -334,7 +332,7 @@ namespace RpDVDPrepWorker
 				{
 					continue;
 				}
-				string destination = folder + "\\" + stem + LegalName(req.requestConfig, Extension(NameOf(file.OriginalFilename)));
+				string destination = folder + "\\" + ExportedName(req.requestConfig, stem, file);
 				string error = file.Pathname == null ? "the input has no file" : mFileHelper.WriteData(file.Pathname, destination, mLog);
 				if (error == null)
 				{
@@ -392,7 +390,7 @@ namespace RpDVDPrepWorker
 		{
 			foreach (WorkRequest.ProductDetails.FileToCopy file in group)
 			{
-				if (exported.Contains((stem + LegalName(config, Extension(NameOf(file.OriginalFilename)))).ToUpperInvariant()))
+				if (exported.Contains(ExportedName(config, stem, file).ToUpperInvariant()))
 				{
 					return true;
 				}
@@ -572,6 +570,14 @@ namespace RpDVDPrepWorker
 		private static string Cut(string text, int length)
 		{
 			return text.Length > length ? text.Substring(0, Math.Max(length, 0)) : text;
+		}
+
+		/// <summary>
+		/// The name a file is exported under: the stem, and its original extension made legal.
+		/// </summary>
+		private static string ExportedName(WorkRequest.RequestConfiguration config, string stem, WorkRequest.ProductDetails.FileToCopy file)
+		{
+			return stem + LegalName(config, Extension(NameOf(file.OriginalFilename)));
 		}
 
 		/// <summary>
