@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Velneto.RetailPlatform.Config;
 using Velneto.RetailPlatform.Device;
 using Velneto.RetailPlatform.Logging;
@@ -150,7 +151,9 @@ namespace Velneto.RetailPlatform.FileCaptureDevice
                 {
                     foreach (string filter in _fileFilters)
                     {
-                        files.AddRange(Directory.GetFiles(path, filter).Where(f => !files.Contains(f)));
+                        // Matched without regard to case, as the device manager's own lookup does.
+                        Regex match = new Regex("^" + Regex.Escape(filter).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+                        files.AddRange(Directory.GetFiles(path).Where(f => match.IsMatch(Path.GetFileName(f)) && !files.Contains(f)));
                     }
                 }
             }

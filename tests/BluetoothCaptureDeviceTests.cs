@@ -146,11 +146,11 @@ namespace Velneto.RetailPlatform.Tests
         {
             Start();
             Assert.False(_device.CheckForWirelessInputMedia());
-            Push("beach.jpg", false);
+            Push("beach.JPG", false);
             File.WriteAllText(Path.Combine(_privateFolder, "partial.png"), "d");
             Assert.True(_device.CheckForWirelessInputMedia());
             _device.CheckForImages();
-            Assert.Equal("media /beach.jpg", _events[_events.Count - 1]);
+            Assert.Equal("media /beach.JPG", _events[_events.Count - 1]);
 
             _device.StopServer();
             Assert.False(_device.WirelessMonitorRunning);
