@@ -304,13 +304,8 @@ namespace RpDVDPrepWorker
 			Directory.CreateDirectory(folder);
 			while (prod.ThereAreFilesToCopy)
 			{
-				object entry = prod.filesToCopyList[prod.nextFileToCopy];
-				ArrayList group = entry as ArrayList;
-				if (entry != null && group == null)
-				{
-					group = new ArrayList { entry };
-				}
-				if (group != null && !CopyGroup(req, prod, group, folder))
+				ArrayList group = FilesOf(prod.filesToCopyList[prod.nextFileToCopy]);
+				if (group.Count > 0 && !CopyGroup(req, prod, group, folder))
 				{
 					return;
 				}
@@ -491,9 +486,9 @@ namespace RpDVDPrepWorker
 			List<WorkRequest.ProductDetails.FileToCopy> copied = new List<WorkRequest.ProductDetails.FileToCopy>();
 			foreach (object entry in prod.filesToCopyList ?? new ArrayList())
 			{
-				foreach (WorkRequest.ProductDetails.FileToCopy file in entry as ArrayList ?? new ArrayList { entry })
+				foreach (WorkRequest.ProductDetails.FileToCopy file in FilesOf(entry))
 				{
-					if (file != null && file.DestinationPath != null)
+					if (file.DestinationPath != null)
 					{
 						copied.Add(file);
 					}
@@ -536,6 +531,15 @@ namespace RpDVDPrepWorker
 		#endregion
 
 		#region Names and helpers
+
+		/// <summary>
+		/// The files of an entry of the copy list: none for an input left out, else the file, or
+		/// the group of files of one stem itself.
+		/// </summary>
+		private static ArrayList FilesOf(object entry)
+		{
+			return entry == null ? new ArrayList() : entry as ArrayList ?? new ArrayList { entry };
+		}
 
 		private void InsertRequest(WorkRequest req)
 		{
