@@ -128,6 +128,14 @@ namespace Velneto.RetailPlatform.BusinessObjects
             }
         }
 
+        /// <summary>
+        /// The data rows as rows of this database.
+        /// </summary>
+        internal IRow[] Rows(IEnumerable<DataRow> rows)
+        {
+            return rows.Select(row => (IRow)new Row(this, row)).ToArray();
+        }
+
         internal void Save()
         {
             lock (Data)
@@ -184,7 +192,7 @@ namespace Velneto.RetailPlatform.BusinessObjects
         {
             lock (Database.Data)
             {
-                return new RowCollection(Data.GetChildRows(name).Select(child => (IRow)new Row(Database, child)).ToArray());
+                return new RowCollection(Database.Rows(Data.GetChildRows(name)));
             }
         }
 
@@ -237,8 +245,7 @@ namespace Velneto.RetailPlatform.BusinessObjects
             lock (_database.Data)
             {
                 HashSet<DataRow> mine = new HashSet<DataRow>(_rows.Select(row => ((Row)row).Data));
-                return _database.Data.Tables["Product"].Select(filter, sort)
-                    .Where(mine.Contains).Select(row => (IRow)new Row(_database, row)).ToArray();
+                return _database.Rows(_database.Data.Tables["Product"].Select(filter, sort).Where(mine.Contains));
             }
         }
     }
@@ -267,10 +274,9 @@ namespace Velneto.RetailPlatform.BusinessObjects
         {
             lock (_database.Data)
             {
-                return InputTables.SelectMany(table => _database.Data.Tables[table].Rows.Cast<DataRow>())
+                return _database.Rows(InputTables.SelectMany(table => _database.Data.Tables[table].Rows.Cast<DataRow>())
                     .Where(row => row["ProductID"].Equals(_productId))
-                    .OrderBy(row => row["Sequence"])
-                    .Select(row => (IRow)new Row(_database, row)).ToArray();
+                    .OrderBy(row => row["Sequence"]));
             }
         }
 
@@ -323,9 +329,8 @@ namespace Velneto.RetailPlatform.BusinessObjects
             OrderDatabase database = OrderDatabase.Open();
             lock (database.Data)
             {
-                return new ProductCollection(database, database.Data.Tables["Product"].Rows.Cast<DataRow>()
-                    .Where(row => row["OrderID"].Equals(orderId) && workerName.Equals(row["WorkerName"]))
-                    .Select(row => (IRow)new Row(database, row)).ToArray());
+                return new ProductCollection(database, database.Rows(database.Data.Tables["Product"].Rows.Cast<DataRow>()
+                    .Where(row => row["OrderID"].Equals(orderId) && workerName.Equals(row["WorkerName"]))));
             }
         }
 

@@ -18,15 +18,12 @@ namespace Velneto.RetailPlatform.Config
         /// </summary>
         public static string GetString(string key, string name)
         {
-            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(Root + key))
+            string value = GetString(key, name, null);
+            if (value == null)
             {
-                object value = regKey == null ? null : regKey.GetValue(name);
-                if (value == null)
-                {
-                    throw new ArgumentException(string.Format("No setting {0} under {1}", name, key));
-                }
-                return value.ToString();
+                throw new ArgumentException(string.Format("No setting {0} under {1}", name, key));
             }
+            return value;
         }
 
         /// <summary>
