@@ -52,6 +52,7 @@ namespace Velneto.RetailPlatform.Tests
             Assert.False(FileHelper.DeleteDirectory(missing, null));
             Assert.NotNull(new FileHelper().WriteData(missing, Path.Combine(_folder, "x"), null));
             Assert.Throws<ArgumentNullException>(() => FileHelper.DeleteAllFiles(null, null));
+            Assert.False(FileHelper.DeleteAllFiles(missing, null));
             Assert.Throws<DirectoryNotFoundException>(() => FileHelper.CopyDirectory(missing, missing + "2", null));
         }
 
@@ -122,6 +123,7 @@ namespace Velneto.RetailPlatform.Tests
             Assert.Equal("a", list.PopAt(0));
             Assert.Equal(2, list.Count);
             Assert.Equal("x=1", new Dictionary<string, int> { { "x", 1 } }.ToReadableString());
+            Assert.Equal("x=<null>", new Dictionary<string, string> { { "x", null } }.ToReadableString());
         }
 
         [Fact]
@@ -150,6 +152,13 @@ namespace Velneto.RetailPlatform.Tests
             Assert.False(a.Equals(new MDBRecordData { { "id", 1 } }));
             Assert.True(new MDBTableSchema { { "id", typeof(int) } }.Equals(new MDBTableSchema { { "id", typeof(int) } }));
             Assert.False(new MDBTableSchema { { "id", typeof(int) } }.Equals(new MDBTableSchema { { "id", typeof(string) } }));
+            // Records and schemas serve as hashtable keys, and one with more fields is not equal.
+            b["id"] = 1;
+            Assert.True(new System.Collections.Hashtable { { a, "a" } }.ContainsKey(b));
+            Assert.False(new MDBRecordData { { "id", 1 } }.Equals(a));
+            MDBTableSchema schema = new MDBTableSchema { { "id", typeof(int) }, { "name", typeof(string) } };
+            Assert.True(new System.Collections.Hashtable { { schema, "s" } }.ContainsKey(new MDBTableSchema { { "name", typeof(string) }, { "id", typeof(int) } }));
+            Assert.False(new MDBTableSchema { { "id", typeof(int) } }.Equals(schema));
         }
     }
 
@@ -193,12 +202,41 @@ namespace Velneto.RetailPlatform.Tests
             }
         }
 
+        private class BlockingTask : Task
+        {
+            public readonly ManualResetEvent Started = new ManualResetEvent(false);
+            public override void DoTask()
+            {
+                Started.Set();
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+
         [Fact]
         public void RefusesTasksAfterDispose()
         {
             QueueThread queue = new QueueThread();
             queue.Dispose();
             Assert.False(queue.AddTask(new RecordingTask("late", new List<string>())));
+            bool added = true;
+            Thread caller = new Thread(() => added = queue.AddTaskAndWait(new RecordingTask("late", new List<string>()))) { IsBackground = true };
+            caller.Start();
+            Assert.True(caller.Join(5000));
+            Assert.False(added);
+        }
+
+        [Fact]
+        public void DisposeReleasesTheTasksItDrops()
+        {
+            QueueThread queue = new QueueThread();
+            BlockingTask running = new BlockingTask();
+            RecordingTask queued = new RecordingTask("queued", new List<string>());
+            queue.AddTask(running);
+            running.Started.WaitOne();
+            queue.AddTask(queued);
+            queue.Dispose();
+            Assert.True(queued.WaitForCompletion.WaitOne(0));
+            Assert.True(running.WaitForCompletion.WaitOne(5000));
         }
     }
 
@@ -209,6 +247,10 @@ namespace Velneto.RetailPlatform.Tests
         {
             DateTimeSetup setup = new DateTimeSetup();
             Assert.False(setup.ChangesMade);
+            // A change before any read starts from the clock's time.
+            setup.ChangeYear(1);
+            Assert.True(setup.ChangesMade);
+            Assert.Equal(DateTime.Now.Year + 1, setup.DateTime.Year);
             setup.DateTime = new DateTime(2024, 1, 31, 22, 58, 0);
             Assert.True(setup.ChangesMade);
             setup.ChangeMonth(1);

@@ -88,7 +88,9 @@ namespace Velneto.RetailPlatform.Tests
             InternetCacheWrapper.DeleteAllCacheCookies();
             Assert.Equal(0, CookieCount());
             // An empty cache ends the enumeration at once.
-            InternetCacheWrapper.DeleteAllCacheCookies();
+            Thread caller = new Thread(InternetCacheWrapper.DeleteAllCacheCookies) { IsBackground = true };
+            caller.Start();
+            Assert.True(caller.Join(5000));
         }
 
         [Fact]

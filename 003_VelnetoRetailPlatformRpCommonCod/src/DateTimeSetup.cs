@@ -135,10 +135,12 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
 		/// <summary>
 		/// Each Change method clamps its field instead of rolling over into the next unit: day 30
-		/// plus 5 in a 31-day month gives 31, not the 4th of the next month.
+		/// plus 5 in a 31-day month gives 31, not the 4th of the next month. Each one reads DateTime
+		/// first, so an edit before any read or after a save starts from the clock's time.
 		/// </summary>
 		public virtual void ChangeDay(int delta)
 		{
+			_dateTime = DateTime;
 			_dirty = true;
             int daysInMonth = System.DateTime.DaysInMonth(_dateTime.Year,_dateTime.Month);
             int day = _dateTime.Day+delta;
@@ -151,6 +153,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
 		public virtual void ChangeMonth(int delta)
 		{
+			_dateTime = DateTime;
 			_dirty = true;
 			int month = _dateTime.Month+delta;
 			if (month < MonthMin)
@@ -167,6 +170,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
 		public virtual void ChangeYear(int delta)
 		{
+			_dateTime = DateTime;
 			_dirty = true;
 			int year = _dateTime.Year+delta;
 			if (year < YearMin)
@@ -182,6 +186,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
 		public virtual void ChangeHour(int delta)
 		{
+			_dateTime = DateTime;
 			_dirty = true;
 			int hour = _dateTime.Hour+delta;
 			if (hour < HourMin)
@@ -193,6 +198,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
 		public virtual void ChangeMinute(int delta)
 		{
+			_dateTime = DateTime;
 			_dirty = true;
 			int minute = _dateTime.Minute + delta;
 			if (minute < MinuteMin)

@@ -23,7 +23,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
             
             foreach (KeyValuePair<K, V> kvp in dictionary)
             {
-                sb.AppendFormat("{0}{1}={2}", sb.Length > 0 ? "," : "", kvp.Key.ToString(), kvp.Value.ToString());
+                sb.AppendFormat("{0}{1}={2}", sb.Length > 0 ? "," : "", kvp.Key.ToString(), kvp.Value == null ? "<null>" : kvp.Value.ToString());
             }
             
             return sb.ToString();

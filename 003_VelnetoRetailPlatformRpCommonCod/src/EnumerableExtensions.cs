@@ -79,6 +79,10 @@ namespace Velneto.RetailPlatform.RpCommonCode
                     lstring += string.Format("'{0}',", t.ToString().Replace("'", "''"));
                 }
             }
+            if ( lstring.Length == 0 )
+            {
+                throw new ArgumentException("this list must have at least one non-null element");
+            }
             return "IN (" + lstring.Substring(0, lstring.Length == 0 ? 0 : lstring.Length - 1) + ")";
         }
 

@@ -151,7 +151,18 @@ namespace Velneto.RetailPlatform.RpCommonCode
             bool allFilesMadeWritable = MakeAllFilesWritable(path, log);
 
             // Get all files in the directory and its sub-directories.
-            string[] files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
+            string[] files;
+            try
+            {
+                files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
+            }
+            catch (Exception e)
+            {
+                if (log != null)
+                    log.LogWarn("An exception occurred when calling Directory.GetFiles(\"{0}\"): {1}.",
+                                path, e.ToString());
+                return false;
+            }
             int fileIndex = 0;
             try
             {

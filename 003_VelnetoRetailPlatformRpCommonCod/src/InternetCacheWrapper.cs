@@ -176,7 +176,15 @@ namespace Velneto.RetailPlatform.RpCommonCode
                     {
                         _log.LogWarn(@"GetCacheCookieEntryInfo - error '{0}' occurred while invoking "+
                                     @"""FindFirstUrlCacheEntry"" or ""FindNextUrlCacheEntry"".", lastError);
+                        return false;
                     }
+                }
+                else
+                {
+                    // Without a size to allocate, the same call would only fail again.
+                    _log.LogWarn(@"GetCacheCookieEntryInfo - error '{0}' occurred while invoking "+
+                                @"""FindFirstUrlCacheEntry"" or ""FindNextUrlCacheEntry"".", lastError);
+                    return false;
                 }
             }
             while (!found);
@@ -295,14 +303,16 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
             foreach (string entryUrl in entryList)
             {
+                IntPtr entryUrlPtr = IntPtr.Zero;
                 try
                 {
-                    if ( !DeleteUrlCacheEntry( Marshal.StringToHGlobalAuto( entryUrl ) ) )
+                    entryUrlPtr = Marshal.StringToHGlobalAuto( entryUrl );
+                    if ( !DeleteUrlCacheEntry( entryUrlPtr ) )
                     {
                         // ERROR_ACCESS_DENIED
                         Thread.CurrentThread.Join( 250 );
 
-                        if ( !DeleteUrlCacheEntry( Marshal.StringToHGlobalAuto( entryUrl ) ) )
+                        if ( !DeleteUrlCacheEntry( entryUrlPtr ) )
                         {
                             int lastError = Marshal.GetLastWin32Error();
                             _log.LogWarn( "DeleteCacheCookies - error {0} occurred deleting cache entry '{1}' for host '{2}'.",
@@ -323,6 +333,10 @@ namespace Velneto.RetailPlatform.RpCommonCode
                 catch (Exception ex)
                 {
                     _log.LogErr("DeleteCacheCookies - while deleting cache entry {0} exception: {1}", entryUrl, ex);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal( entryUrlPtr );
                 }
             }
 

@@ -26,7 +26,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
             int HeapCompatabilityInformation = 2;
 
-            for (UInt32 i = 0; i < howMany; i++)
+            for (UInt32 i = 0; i < howMany && i < heaps.Length; i++)
             {
                 int returned = HeapSetInformation(heaps[i], 0, ref HeapCompatabilityInformation, 4);
             }

@@ -206,7 +206,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
                 // Note: The ORDER BY [" + keyFieldName + "] DESC - must be enclosed in double quotes to handle
                 //  use of non-uniqured record Ids (such as for Arizona)
                 dataAdapter.SelectCommand =
-                    new OleDbCommand( string.Format( "SELECT * FROM [{0}] WHERE {1} = ? ORDER BY [{1}] DESC", tableName, keyFieldName ), 
+                    new OleDbCommand( string.Format( "SELECT * FROM [{0}] WHERE [{1}] = ? ORDER BY [{1}] DESC", tableName, keyFieldName ), 
                         Connection);
                 dataAdapter.SelectCommand.Parameters.AddWithValue( "?", keyValue ?? string.Empty );
                 dataAdapter.Fill(tempDataSet);

@@ -19,7 +19,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
         {
             MDBRecordData other = obj as MDBRecordData;
             
-            if ( other == null ) 
+            if ( other == null || other.Count != this.Count ) 
             {
                 return false;
             }
@@ -49,7 +49,15 @@ namespace Velneto.RetailPlatform.RpCommonCode
         /// <returns>Returns a hash of this object, suitable for storage in hashtables.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = this.Count;
+
+            // Summed per entry, so equal dictionaries hash alike whatever their order.
+            foreach ( KeyValuePair<string, object> pair in this )
+            {
+                hash += pair.Key.GetHashCode() * 31 + ( pair.Value != null ? pair.Value.GetHashCode() : 0 );
+            }
+
+            return hash;
         }
         #endregion Public Methods
     }

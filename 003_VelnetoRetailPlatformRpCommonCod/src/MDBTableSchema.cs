@@ -20,7 +20,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
         {
             MDBTableSchema other = obj as MDBTableSchema;
             
-            if ( other == null ) 
+            if ( other == null || other.Count != this.Count ) 
             {
                 return false;
             }
@@ -34,7 +34,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
                 if ( this[key] != null || other[key] != null )
                 {
-                    if ( !this[ key ].Equals( other[ key ] ) )
+                    if ( this[ key ] == null || !this[ key ].Equals( other[ key ] ) )
                     {
                         return false;
                     }
@@ -50,7 +50,15 @@ namespace Velneto.RetailPlatform.RpCommonCode
         /// <returns>Returns a hash of this object, suitable for storage in hashtables.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = this.Count;
+
+            // Summed per entry, so equal dictionaries hash alike whatever their order.
+            foreach ( KeyValuePair<string, Type> pair in this )
+            {
+                hash += pair.Key.GetHashCode() * 31 + ( pair.Value != null ? pair.Value.GetHashCode() : 0 );
+            }
+
+            return hash;
         }
         #endregion Public Methods
     }

@@ -108,6 +108,11 @@ namespace Velneto.RetailPlatform.RpCommonCode
                     lock (_taskQueue)
                     {
                         _keepProcessing = false;
+                        // A caller may wait in AddTaskAndWait on a task that will now never run.
+                        foreach (Task task in _taskQueue)
+                        {
+                            task.WaitForCompletion.Set();
+                        }
                         _taskQueue.Clear();
                     }
                     // Wakes a worker blocked in WaitOne so it can see _keepProcessing is false and
@@ -135,6 +140,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
                     catch
                     {
                     }
+                    _waitNextTask.Close();
                     _workThread = null;
                 }
             }
@@ -177,8 +183,12 @@ namespace Velneto.RetailPlatform.RpCommonCode
                             currentTask.CallbackException = ex;
                         }
                     }
-                    // Signalled after success or failure, so AddTaskAndWait returns either way.
-                    currentTask.WaitForCompletion.Set();
+                    finally
+                    {
+                        // Signalled after success, failure or an abort by Dispose, so AddTaskAndWait
+                        // returns either way.
+                        currentTask.WaitForCompletion.Set();
+                    }
                     currentTask = null; // re-initialize
                 }
 
@@ -227,11 +237,12 @@ namespace Velneto.RetailPlatform.RpCommonCode
         /// <returns>whether the task was successfully added</returns>
         public virtual bool AddTask(Task t)
         {
-            // Refuses new work once Dispose has begun.
-            if (!_keepProcessing) return false;
-
             lock (_taskQueue)
             {
+                // Refuses new work once Dispose has begun; checked under the lock Dispose clears
+                // the queue with, so no task is queued after that.
+                if (!_keepProcessing) return false;
+
                 _taskQueue.Enqueue(t);
                 System.Console.WriteLine("Task {0} added to queue. {1} tasks in queue.", t.ClientId, _taskQueue.Count);
             }
@@ -251,8 +262,9 @@ namespace Velneto.RetailPlatform.RpCommonCode
         {
             bool ret = AddTask(t);
             // Blocks on the task's own event, which the worker sets after DoTask returns or
-            // throws.
-            t.WaitForCompletion.WaitOne();
+            // throws, and Dispose sets for a task it drops. A refused task is not waited for.
+            if (ret)
+                t.WaitForCompletion.WaitOne();
             return ret;
         }
 

@@ -15,7 +15,8 @@ namespace Velneto.RetailPlatform.RpCommonCode
         public string ClientId { get; set; }
 
         /// <summary>
-        /// Set by the queue thread once DoTask has returned or thrown.
+        /// Set by the queue thread once DoTask has returned or thrown, or by Dispose when it drops
+        /// the task.
         /// </summary>
         public ManualResetEvent WaitForCompletion { get; } = new ManualResetEvent(false);
 

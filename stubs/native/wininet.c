@@ -4,7 +4,8 @@
  * the cookie's data, named after the cookie's URL ("Cookie:user@host/path") with every character
  * other than letters, digits, '.', '-', '_' and '@' written as %XX. The calls follow WinINet's
  * protocol: a missing or small buffer fails with ERROR_INSUFFICIENT_BUFFER and the size needed,
- * without moving on; ERROR_NO_MORE_ITEMS follows the last entry. Errors are handed back in errno,
+ * without moving on; a first search that matches nothing fails with ERROR_FILE_NOT_FOUND, and
+ * ERROR_NO_MORE_ITEMS follows the last entry. Errors are handed back in errno,
  * which Mono reports through Marshal.GetLastWin32Error. Built into libwininetstub.so by the stubs
  * project; the dllmap in Velneto.RetailPlatform.RpCommonCode.dll.config points wininet at it.
  */
@@ -187,7 +188,7 @@ void *FindFirstUrlCacheEntry(const char *searchPattern, INTERNET_CACHE_ENTRY_INF
 	if (find->count == 0)
 	{
 		close_find(find);
-		errno = ERROR_NO_MORE_ITEMS;
+		errno = ERROR_FILE_NOT_FOUND;
 		return NULL;
 	}
 	if (!give_entry(find, 0, info, size))
