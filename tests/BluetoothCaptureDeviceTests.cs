@@ -63,6 +63,7 @@ namespace Velneto.RetailPlatform.Tests
         [Fact]
         public void InitializesWithTheDongleAndItsSettings()
         {
+            Assert.Same(_device, BluetoothCaptureDevice.Instance);
             Assert.True(_device.InitDevice());
             Assert.Equal(DeviceStatusCode.NoError, _device.ErrorCode);
             Assert.Equal(new[] { "init Bluetooth photo capture" }, _events);
@@ -99,22 +100,28 @@ namespace Velneto.RetailPlatform.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void AFileOfAnotherTypeIsRejected(bool secondGeneration)
+        [InlineData(false, "notes.txt")]
+        [InlineData(true, "notes.txt")]
+        [InlineData(false, "../notes.txt")]
+        [InlineData(true, @"..\notes.txt")]
+        public void AFileOfAnotherTypeIsRejected(bool secondGeneration, string name)
         {
             Start();
             File.WriteAllText(Path.Combine(_privateFolder, "notes.txt"), "data");
+            // A name with a folder part still names the file in the scratch folder only.
+            string outside = Path.Combine(_privateFolder, "..", "notes.txt");
+            File.WriteAllText(outside, "kept");
             if (secondGeneration)
             {
-                _device.FileTransferRequest("notes.txt", 0);
+                _device.FileTransferRequest(name, 0);
             }
             else
             {
-                _device.ObjectReceiveRequest("notes.txt");
+                _device.ObjectReceiveRequest(name);
             }
-            Assert.Equal(new[] { "request notes.txt", "error InvalidPicture notes.txt", "complete notes.txt" }, _events);
+            Assert.Equal(new[] { "request " + name, "error InvalidPicture " + name, "complete " + name }, _events);
             Assert.False(File.Exists(Path.Combine(_privateFolder, "notes.txt")));
+            Assert.True(File.Exists(outside));
         }
 
         [Fact]

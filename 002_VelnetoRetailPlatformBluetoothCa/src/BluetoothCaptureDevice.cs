@@ -65,10 +65,10 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             _validate = false;
             try
             {
+                instance = this;
                 RBMHelper_type = Type.GetType("Velneto.RetailPlatform.RBMSupport.RBMHelper, Velneto.RetailPlatform.RBMSupport");
                 Enabled_property = RBMHelper_type.GetProperty("Enabled");
                 WriteComponentAlertMsgFile_method = RBMHelper_type.GetMethod("WriteComponentAlertMsgFile", new Type[] { typeof(string), typeof(string), typeof(List<string>), typeof(List<string>) });
-                instance = this;
             }
             catch (Exception e)
             {
@@ -506,7 +506,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 arr = new int[0];
             }
 
-            GeneralInquiryComplete(numDevices, arr, status);
+            if (GeneralInquiryComplete != null)
+                GeneralInquiryComplete(numDevices, arr, status);
         }
 
         public event NameDiscoveryCompleteStringHandler NameDiscoveryCompleteString;
@@ -519,7 +520,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
         /// <param name="status">Returns Bluetooth device status.</param>
         protected void OnNameDiscoveryCompleteString(String devName, int handle, int status)
         {
-            NameDiscoveryCompleteString(devName, handle, status);
+            if (NameDiscoveryCompleteString != null)
+                NameDiscoveryCompleteString(devName, handle, status);
         }
 
         public event InquiryCancelledHandler InquiryCancelled;
@@ -530,7 +532,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
         /// <param name="lStatus"></param>
         protected void OnInquiryCancelled(int lStatus)
         {
-            InquiryCancelled(lStatus);
+            if (InquiryCancelled != null)
+                InquiryCancelled(lStatus);
         }
 
         public void OnDisconnect(int hDevice, int lStatus)
@@ -556,9 +559,9 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 // get rid of incomplete file that may be sitting in private folder
                 try
                 {
-                    if (_currentFile != null && File.Exists(privateFolder + "\\" + _currentFile))
+                    if (_currentFile != null && File.Exists(privateFolder + "\\" + WithoutFolder(_currentFile)))
                     {
-                        File.Delete(privateFolder + "\\" + _currentFile);
+                        File.Delete(privateFolder + "\\" + WithoutFolder(_currentFile));
                     }
                 }
                 catch (System.Exception) { } // we tried
@@ -618,7 +621,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                     _eventLogger.LogEvent(EventSeverity.Error, EventCategory.DeviceStatus, "BluetoothCaptureDevice::ObjectReceiveRequest - WirelessObjectReceiveRequest,WirelessObjectError,WirelessObjectReceiveComplete or GetObject(0) call to client threw an exception: {0}", ex.Message);
                 }
                 // SS1 will have already stored the erroneous file.  Delete it - get it out of here.
-                string badFile = privateFolder + "\\" + ObjectName;
+                string badFile = privateFolder + "\\" + WithoutFolder(ObjectName);
                 try
                 {
                     if (File.Exists(badFile))
@@ -669,8 +672,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 {
                     if (moveFiles)
                     {
-                        string from = privateFolder + "\\" + ObjectName;
-                        string to = publicFolder + "\\" + ObjectName;
+                        string from = privateFolder + "\\" + WithoutFolder(ObjectName);
+                        string to = publicFolder + "\\" + WithoutFolder(ObjectName);
                         _eventLogger.LogEvent(EventSeverity.Debug, EventCategory.DeviceStatus, "BluetoothCaptureDevice::ObjectTransferComplete - moving {0} to {1}", from, to);
 
                         if (File.Exists(from))
@@ -737,7 +740,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                         }
                     }
 
-                    string badFile = privateFolder + "\\" + ObjectName;
+                    string badFile = privateFolder + "\\" + WithoutFolder(ObjectName);
                     try
                     {
                         if (File.Exists(badFile))
@@ -809,7 +812,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                     _eventLogger.LogEvent(EventSeverity.Error, EventCategory.DeviceStatus, "BluetoothCaptureDevice::FileTransferRequest - ApproveTransfer(0),WirelessObjectReceiveRequest,WirelessObjectError, or WirelessObjectReceiveComplete call to client threw an exception: {0}", ex.Message);
                 }
                 // SS2 will have already stored the erroneous file.  Delete it - get it out of here.
-                string badFile = privateFolder + "\\" + fileName;
+                string badFile = privateFolder + "\\" + WithoutFolder(fileName);
                 try
                 {
                     if (File.Exists(badFile))
@@ -862,8 +865,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                     // move each file from there to the real hot folder location called publicFolder
                     if (moveFiles)
                     {
-                        string from = privateFolder + "\\" + fileName;
-                        string to = publicFolder + "\\" + fileName;
+                        string from = privateFolder + "\\" + WithoutFolder(fileName);
+                        string to = publicFolder + "\\" + WithoutFolder(fileName);
                         _eventLogger.LogEvent(EventSeverity.Debug, EventCategory.DeviceStatus, "BluetoothCaptureDevice::FileTransferComplete - moving {0} to {1}", from, to);
 
                         if (File.Exists(from))
@@ -929,7 +932,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                         }
                     }
 
-                    string badFile = privateFolder + "\\" + fileName;
+                    string badFile = privateFolder + "\\" + WithoutFolder(fileName);
                     try
                     {
                         if (File.Exists(badFile))
@@ -1027,6 +1030,15 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 }
             }
             catch { }
+        }
+
+        /// <summary>
+        /// The name a remote device gave, without any folder part, so the path built from it stays
+        /// in its folder.
+        /// </summary>
+        private static string WithoutFolder(string name)
+        {
+            return name == null ? null : name.Substring(name.LastIndexOfAny(new char[] { '\\', '/', ':' }) + 1);
         }
 
         private bool IsValidFileType(string filename)
