@@ -206,6 +206,16 @@ namespace Velneto.RetailPlatform.Tests
         }
 
         [Fact]
+        public void QuittingAUsbExportCancelsIt()
+        {
+            _worker.DoTask2(2019, Worker.ExportUSBData, 3, out _working, out _success, out _reason);
+            Alarm(2019);
+            _worker.QuitTask(2019, Worker.ExportUSBData, true);
+            WaitUntil(() => _callback.For(2019).Length > 0);
+            Assert.Equal(new[] { "2019 ExportUSBData False" }, _callback.For(2019));
+        }
+
+        [Fact]
         public void CancelingOneProductLetsTheOthersGoOn()
         {
             Pair(2011);

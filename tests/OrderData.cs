@@ -60,6 +60,8 @@ namespace Velneto.RetailPlatform.Tests
                 Product(order, order % 1000 + 200, "KioskDVD");
                 Input(order % 1000 + 200, "ProductInput", "Image", Image("g.jpg"), 0);
             }
+            Product(2019, 219, "USB", usb: true);
+            Input(219, "ProductInput", "Image", Image("m.jpg", false), 0);
             Product(2018, 218, "ArchiveDVD");
             foreach (string name in new[] { "sun:set?.jpg", "Holiday at the seaside with the whole family and the dog, photo number 1.jpg",
                 "Holiday at the seaside with the whole family and the dog, photo number 2.jpg", "beach.jpg", "beach.jpg", "pic.jpg", "PIC.png" })

@@ -422,29 +422,35 @@ namespace RpDVDPrepWorker
 				return;
 			}
 
-			if (mCurrAlarm == null)
+			// Taken under the lock that raising, queuing and force-clearing hold, so the current
+			// alarm is handled once.
+			AlarmData data;
+			lock (mLock)
 			{
-				Log.LogWarn(@"AlarmClearedCallback(""{0}"",""{1}"") called when not waiting on an alarm???",
-					alarmId != null ? alarmId : "null",
-					alarmChoice != null ? alarmChoice : "null");
-				return;
-			}
+				if (mCurrAlarm == null)
+				{
+					Log.LogWarn(@"AlarmClearedCallback(""{0}"",""{1}"") called when not waiting on an alarm???",
+						alarmId != null ? alarmId : "null",
+						alarmChoice != null ? alarmChoice : "null");
+					return;
+				}
 
-			// A case-insensitive match against the displayed alarm. A stale or duplicate clear for
-			// another ID is ignored, so a single clear never releases two alarms.
-			if (String.Compare(mCurrAlarm.alarmID, alarmId, true) != 0)
-			{
-				Log.LogWarn(@"AlarmClearedCallback(""{0}"",""{1}"") called when waiting on an alarm ""{2}"" ???",
-					alarmId != null ? alarmId : "null",
-					alarmChoice != null ? alarmChoice : "null",
-					mCurrAlarm.alarmID);
-				return;
-			}
+				// A case-insensitive match against the displayed alarm. A stale or duplicate clear for
+				// another ID is ignored, so a single clear never releases two alarms.
+				if (String.Compare(mCurrAlarm.alarmID, alarmId, true) != 0)
+				{
+					Log.LogWarn(@"AlarmClearedCallback(""{0}"",""{1}"") called when waiting on an alarm ""{2}"" ???",
+						alarmId != null ? alarmId : "null",
+						alarmChoice != null ? alarmChoice : "null",
+						mCurrAlarm.alarmID);
+					return;
+				}
 
-			// mCurrAlarm is cleared before handling, so RaiseNextAlarm sees an empty slot and can
-			// show the next queued alarm.
-			AlarmData data = mCurrAlarm;
-			mCurrAlarm = null;
+				// mCurrAlarm is cleared before handling, so RaiseNextAlarm sees an empty slot and can
+				// show the next queued alarm.
+				data = mCurrAlarm;
+				mCurrAlarm = null;
+			}
 			HandleAlarmCleared(data, alarmChoice, true);
 		}
 

@@ -317,10 +317,22 @@ namespace RpDVDPrepWorker
 										bstrTaskName, nOrderID);
 					}
 				}
+				else if (bstrTaskName == ExportUSBData)
+				{
+					if (mQueue.Contains(nOrderID))
+					{
+						mQueue.OnQuitTask(nOrderID, bstrTaskName);
+					}
+					else
+					{
+						Log.LogWarn("Received QuitTask for {0} for order {1}, but we are not working on this order -- this does not necessarily indicate a problem",
+										bstrTaskName, nOrderID);
+					}
+				}
 				else
 				{
-					Log.LogErr("Unrecognized task name \"{0}\" passed to RpDVDPrepWorker.QuitTask (expected {1} or {2})",
-									bstrTaskName, BeginDVDRenders, PrepDVDs);
+					Log.LogErr("Unrecognized task name \"{0}\" passed to RpDVDPrepWorker.QuitTask (expected {1}, {2} or {3})",
+									bstrTaskName, BeginDVDRenders, PrepDVDs, ExportUSBData);
 				}
 			}
 			catch (Exception e)

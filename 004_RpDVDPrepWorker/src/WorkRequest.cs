@@ -63,16 +63,17 @@ namespace RpDVDPrepWorker
 
                     IProductCollection productCollection = orderHelper.GetProductFulfillCollection(factory, nOrderID, "DVDFulfillerWorker");
 
+                    // Disposed before the early return below, as in the USB branch.
+                    try { orderHelper.Dispose(); }
+                    catch { }
+                    orderHelper = null;
+
                     // An early return leaves products, productDetails and requestConfig null.
                     // Every property below treats null productDetails as having no work.
                     if (productCollection == null || productCollection.RowCount == 0)
                     {
                         return;
                     }
-
-                    try { orderHelper.Dispose(); }
-                    catch { }
-                    orderHelper = null;
 
                     // find all products in prodCollection that match the filter and ... also sort them by id for now
                     const string filter = @"factoryID = 'DVDSpec'";
