@@ -123,7 +123,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 				newSystemTime.Second = 0;
 				newSystemTime.Millisecond = 0;
 
-				int returnValue = SetLocalTime(ref newSystemTime);
+				SetLocalTime(ref newSystemTime);
 				// Return value is not checked; the next read of DateTime reflects whatever the
 				// clock actually became.
 				ResetDateTimeSettings();

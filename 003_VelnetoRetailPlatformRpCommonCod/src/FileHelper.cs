@@ -453,8 +453,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
                 string extension = Path.GetExtension(path);
                 // The extension is lowercased so lookup is case-insensitive; a path with no
                 // extension looks up an empty key.
-                return Cfg.GetString("MimeTypes", extension.ToLower(),
-                    (string)null);
+                return Cfg.GetString("MimeTypes", extension.ToLower(), null);
             }
             catch (Exception e)
             {
@@ -475,8 +474,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
         {
             try
             {
-                string value = Cfg.GetString("MimeTypes\\mimetype_to_extension", mimeType);
-                return value;
+                return Cfg.GetString("MimeTypes\\mimetype_to_extension", mimeType);
             }
             catch (Exception e)
             {

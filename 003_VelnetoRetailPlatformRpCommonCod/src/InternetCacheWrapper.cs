@@ -128,12 +128,11 @@ namespace Velneto.RetailPlatform.RpCommonCode
                 {
                     // When the 1st arg is NULL, search all entries; otherwise, continue to find all cookie entries from the
                     // most recent invocation...
-                    IntPtr firstCacheEntry =
-                        FindFirstUrlCacheEntry(_COOKIE_SEARCH_PATTERN, ptrCacheEntryInfo, ref nextEntrySize);
+                    FindFirstUrlCacheEntry(_COOKIE_SEARCH_PATTERN, ptrCacheEntryInfo, ref nextEntrySize);
                 }
                 else
                 {
-                    bool nextCacheEntry = FindNextUrlCacheEntry(ptrCacheHandle, ptrCacheEntryInfo, ref nextEntrySize);
+                    FindNextUrlCacheEntry(ptrCacheHandle, ptrCacheEntryInfo, ref nextEntrySize);
                 }
 
                 int lastError = Marshal.GetLastWin32Error();
@@ -158,7 +157,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
                         }
                         else
                         {
-                            bool nextCacheEntry = FindNextUrlCacheEntry(ptrCacheHandle, ptrCacheEntryInfo, ref nextEntrySize);
+                            FindNextUrlCacheEntry(ptrCacheHandle, ptrCacheEntryInfo, ref nextEntrySize);
                         }
 
                         cacheEntryInfo = (INTERNET_CACHE_ENTRY_INFOA)Marshal.PtrToStructure(ptrCacheEntryInfo, typeof(INTERNET_CACHE_ENTRY_INFOA));

@@ -28,7 +28,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
 
             for (UInt32 i = 0; i < howMany && i < heaps.Length; i++)
             {
-                int returned = HeapSetInformation(heaps[i], 0, ref HeapCompatabilityInformation, 4);
+                HeapSetInformation(heaps[i], 0, ref HeapCompatabilityInformation, 4);
             }
         }
     }

@@ -61,7 +61,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
         /// needs to be created that supports a serialization format other than @ref SerializationType.NetDataContract.
         /// @deprecated. In general, it is not necessary to use this class to serialize and deserialize objects. This class may be removed in the future.
         /// </summary>
-        public Serializer() : this( (LoggingHelper) null, SerializationType.NetDataContract ) { }
+        public Serializer() : this( null, SerializationType.NetDataContract ) { }
 
         /// <summary>
         /// Creates a new instance of this class with logging support and @ref SerializationType.NetDataContract.
@@ -74,7 +74,7 @@ namespace Velneto.RetailPlatform.RpCommonCode
         /// mechanism specified in type.
         /// @deprecated. In general, it is not necessary to use this class to serialize and deserialize objects. This class may be removed in the future.
         /// </summary>
-        public Serializer( SerializationType type ) : this( (LoggingHelper) null, type ) { }
+        public Serializer( SerializationType type ) : this( null, type ) { }
 
         /// <summary>
         /// Creates an instance of this class and configure it with the specified logging functionality and ordered behavior,
