@@ -152,12 +152,12 @@ namespace RpDVDPrepWorker
 
 			// "20-2" is the product-level form of this alarm and "20-1" the order-level form. The
 			// order-level ID is also what RpDVDPrepWorker raises as a fire-and-forget alarm.
-			string programmerCaughtOnTo = prod != null ? "20-2" : "20-1";
+			string alarmID = prod != null ? "20-2" : "20-1";
 
 			AlarmData data = new AlarmData();
 			data.req = req;
 			data.prod = prod;
-			data.alarmID = programmerCaughtOnTo;
+			data.alarmID = alarmID;
 			data.alarmClass = tagAlarmClass.EPX_BUSINESS_ERROR;
 			// CANCEL is the only choice offered, so the worker can get no other AlarmResult back
 			// for this alarm.

@@ -1077,7 +1077,7 @@ namespace RpDVDPrepWorker
                         continue;
                     }
 
-                    slideShowList[ii] = (string)val;
+                    slideShowList[ii] = pathname;
                     ii++;
                 }
             }
@@ -1307,8 +1307,7 @@ namespace RpDVDPrepWorker
                     // A null returned by the config is passed through unchanged. The default is
                     // used only when an exception is thrown, for example when the value is missing
                     // or is not a string.
-                    string value = (string)config.GetValue(valuename);
-                    return value;
+                    return (string)config.GetValue(valuename);
                 }
                 catch (Exception x)
                 {
@@ -1343,8 +1342,7 @@ namespace RpDVDPrepWorker
                 {
                     // Unboxing needs the stored value to be exactly an int. Any other type throws
                     // InvalidCastException, which is caught, and the default is used.
-                    int value = (int)config.GetValue(valuename);
-                    return value;
+                    return (int)config.GetValue(valuename);
                 }
                 catch (Exception x)
                 {
@@ -1359,8 +1357,7 @@ namespace RpDVDPrepWorker
                 {
                     // The stored value must be boxed as a short. A boxed int here throws, and the
                     // default is used.
-                    short value = (short)config.GetValue(valuename);
-                    return value;
+                    return (short)config.GetValue(valuename);
                 }
                 catch (Exception x)
                 {
@@ -1375,8 +1372,7 @@ namespace RpDVDPrepWorker
                 {
                     // The value must be a boxed bool. A string such as "true" throws, and the
                     // default is used.
-                    bool value = (bool)config.GetValue(valuename);
-                    return value;
+                    return (bool)config.GetValue(valuename);
                 }
                 catch (Exception x)
                 {
