@@ -29,7 +29,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
 
         private SS1BLUETOOTHCOMMONAPILib.SS1BluetoothCOMAPIClass _ssCommon;
 
-        private int m_shareHandle = new int();
+        private int m_shareHandle = 0;
 
         // StoneStreet Bluetooth DLL only saves its files in here
         private string privateFolder = null;
