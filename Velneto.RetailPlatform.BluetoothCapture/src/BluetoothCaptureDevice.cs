@@ -117,12 +117,12 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 _ssCommon = new SS1BluetoothCOMAPIClass();
                 _eventLogger.LogEvent(EventSeverity.Debug, EventCategory.DeviceStatus, "CheckForUSBBluetoothDongle() - successfully executed: _ssCommon = new SS1BluetoothCOMAPIClass(); ");
 
-                if (_ssCommon.Initialize() == 0) //BT_STATUS_SUCCESS
+                if (_ssCommon.Initialize() == (int)BtStatus.SUCCESS)
                 {
                     _eventLogger.LogEvent(EventSeverity.Debug, EventCategory.DeviceStatus, "CheckForUSBBluetoothDongle() - about to execute: int lStatus = _ssCommon.SecurityMode3(0,0); ");
                     int lStatus = _ssCommon.SecurityMode3(0, 0);
                     _eventLogger.LogEvent(EventSeverity.Debug, EventCategory.DeviceStatus, "CheckForUSBBluetoothDongle() - successfully executed: int lStatus = _ssCommon.SecurityMode3(0,0); lStatus=" + lStatus);
-                    _deviceHealthy = lStatus == 0;
+                    _deviceHealthy = lStatus == (int)BtStatus.SUCCESS;
                     if (_deviceHealthy)
                         _errorCode = DeviceStatusCode.NoError;
                     else
